@@ -119,7 +119,7 @@ namespace UnityFramework
             #endregion
         }
 
-        void OnDestory()
+        void OnDestroy()
         {
             #region Close正在处理的Http请求
             // Running handles are aborted first, then their threads. The threads are copied to a
