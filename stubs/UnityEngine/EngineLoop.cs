@@ -21,7 +21,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> objects = new List<GameObject>();
         private static readonly List<Coroutine> coroutines = new List<Coroutine>();
         private static readonly List<Object> pendingDestroy = new List<Object>();
-        private static readonly Dictionary<string, MethodInfo> messages = new Dictionary<string, MethodInfo>();
+        private static readonly Dictionary<(Type, string, int), MethodInfo> messages = new Dictionary<(Type, string, int), MethodInfo>();
         private static readonly Stopwatch realTime = Stopwatch.StartNew();
         private static double gameTime;
         private static long frameCount;
@@ -170,14 +170,13 @@ namespace UnityEngine
 
         private static MethodInfo FindMessage(Type type, string name, int parameterCount)
         {
-            string key = type.FullName + ":" + name + ":" + parameterCount;
             MethodInfo found;
-            if (messages.TryGetValue(key, out found))
+            if (messages.TryGetValue((type, name, parameterCount), out found))
                 return found;
             for (Type t = type; t != null && found == null; t = t.BaseType)
                 found = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
                     .FirstOrDefault(m => m.Name == name && m.GetParameters().Length == parameterCount);
-            messages[key] = found;
+            messages[(type, name, parameterCount)] = found;
             return found;
         }
     }
