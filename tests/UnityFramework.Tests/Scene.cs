@@ -46,14 +46,20 @@ namespace UnityFramework.Tests
                 Quit |= EngineLoop.RunFrame(deltaTime);
         }
 
-        /// <summary>Runs frames until done holds, at most maxFrames and 10 s; tells whether it held.</summary>
+        /// <summary>
+        /// Runs frames until done holds, at most maxFrames and 10 s; tells whether it held.
+        /// As in the engine, each frame lasts at least its deltaTime (and 1 ms) in real time.
+        /// </summary>
         public bool RunUntil(Func<bool> done, float deltaTime = 0.02f, int maxFrames = 1000)
         {
             Stopwatch watch = Stopwatch.StartNew();
+            double gameTime = 0;
             for (int i = 0; i < maxFrames && !done() && watch.Elapsed.TotalSeconds < 10; i++)
             {
                 Frames(1, deltaTime);
-                Thread.Sleep(1);
+                gameTime += Math.Max(deltaTime, 0.001);
+                double ahead = gameTime - watch.Elapsed.TotalSeconds;
+                Thread.Sleep(TimeSpan.FromSeconds(Math.Max(ahead, 0.001)));
             }
             return done();
         }
