@@ -53,12 +53,10 @@ namespace UnityFramework.Tests
         public bool RunUntil(Func<bool> done, float deltaTime = 0.02f, int maxFrames = 1000)
         {
             Stopwatch watch = Stopwatch.StartNew();
-            double gameTime = 0;
             for (int i = 0; i < maxFrames && !done() && watch.Elapsed.TotalSeconds < 10; i++)
             {
                 Frames(1, deltaTime);
-                gameTime += Math.Max(deltaTime, 0.001);
-                double ahead = gameTime - watch.Elapsed.TotalSeconds;
+                double ahead = (i + 1) * Math.Max(deltaTime, 0.001) - watch.Elapsed.TotalSeconds;
                 Thread.Sleep(TimeSpan.FromSeconds(Math.Max(ahead, 0.001)));
             }
             return done();
