@@ -107,8 +107,9 @@ namespace UnityFramework
                 }
             }
 
-            // Load dependencies.
-            if (!isLoadingAssetBundleManifest)
+            // Load dependencies, only with the bundle's first load: they are released once, when
+            // the bundle's count reaches zero.
+            if (!isLoadingAssetBundleManifest && !m_LoadedAssetBundles.ContainsKey(assetBundleName))
                 LoadDependencies(path, assetBundleName);
 
             // Check if the assetBundle has already been processed.

@@ -98,10 +98,14 @@ namespace UnityFramework
 			loadAction.Type = 0;
 			loadAction.Name = musicName;
 			loadAction.PlayOverlay = true;
-			// The indexer replaces any pending music request with the same key. The key must equal
-			// the AssetBundleName plus asset name that LoadAudioComplate rebuilds.
+			// The indexer replaces any pending music request with the same key, whose load then
+			// serves this one. The key must equal the AssetBundleName plus asset name that
+			// LoadAudioComplate rebuilds.
+			bool loading = _waitLoadActionDic.ContainsKey (bundleName + musicName);
 			_waitLoadActionDic [bundleName + musicName] = loadAction;
-			LoadAudio (bundleName, musicName);
+			if (!loading) {
+				LoadAudio (bundleName, musicName);
+			}
         }
 
         public void PlayMusic(AudioClip clip)
@@ -144,8 +148,8 @@ namespace UnityFramework
 			
 			string key = assetName + soundName;
 			AudioLoadAction loadAction = null;
-			// Repeated requests before the load completes share one action. Their callbacks
-			// accumulate, and the first request's overlay flag is kept.
+			// Repeated requests before the load completes share one action and one load. Their
+			// callbacks accumulate, and the first request's overlay flag is kept.
 			if (!_waitLoadActionDic.TryGetValue (key, out loadAction)) {
 				loadAction = new AudioLoadAction ();
 				loadAction.Type = 1;
@@ -153,11 +157,11 @@ namespace UnityFramework
 				loadAction.PlayOverlay = overlay;
 
 				_waitLoadActionDic.Add (key, loadAction);
+				LoadAudio (assetName, soundName);
 			}
 			if (callBack != null) {
 				loadAction.PlayCallBack.Add (callBack);
 			}
-			LoadAudio (assetName, soundName);
         }
 
         public void PlaySound(AudioClip clip, bool overlay = false, int playTimes = 1, Callback<AudioClip> callBack = null)

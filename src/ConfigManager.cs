@@ -123,6 +123,7 @@ namespace UnityFramework
                 {
                     config = "";
                 }
+                seeContinue.Dispose();
             }
 
             SerializeConfig(config);

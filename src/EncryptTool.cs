@@ -37,7 +37,7 @@ namespace UnityFramework
                 // Set before the file opens, so the caller's variable holds 0 when opening fails.
                 size = 0;
 
-                using (FileStream file = new FileStream(fileName, FileMode.Open))
+                using (FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     size = (int)file.Length;
 

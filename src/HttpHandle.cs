@@ -174,13 +174,14 @@ namespace UnityFramework
                 Result = _resultString;
                 _response.Close();
                 _streamResponse.Close();
+                State = EHTTPHANDLESTATE.success;
             }
             catch (System.Exception err)
             {
                 Debug.LogError("LoadStringValue Fail URL = " + _url);
                 Debug.LogError("HttpHandle error = " + err);
+                State = EHTTPHANDLESTATE.fail;
             }
-            State = EHTTPHANDLESTATE.success;
 
             Finish();
 
@@ -240,12 +241,13 @@ namespace UnityFramework
                 Result = _resultString;
                 _response.Close();
                 _streamResponse.Close();
+                State = EHTTPHANDLESTATE.success;
             }
             catch (System.Exception err)
             {
                 Debug.Log("HttpHandle error = " + err);
+                State = EHTTPHANDLESTATE.fail;
             }
-            State = EHTTPHANDLESTATE.success;
             Finish();
             return _resultString;
         }
@@ -365,6 +367,12 @@ namespace UnityFramework
                         /*从服务器发出read请求.*/
                         HttpWebResponse response = (HttpWebResponse)_webRequest.GetResponse();
                         State = EHTTPHANDLESTATE.loading;
+                        // A server that ignores the range sends the whole file, which then
+                        // replaces the local part.
+                        if (response.StatusCode != HttpStatusCode.PartialContent)
+                        {
+                            fLenth = 0;
+                        }
                         // With a range, the server's length is only the remainder. For example,
                         // 300 bytes local and a 700-byte reply give TotalLength 1000, with
                         // ReadLength starting at 300.

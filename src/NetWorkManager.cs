@@ -69,15 +69,21 @@ namespace UnityFramework
             float deltaTime = Time.deltaTime;
             #region 检查正在处理的Http请求
             // Only handles in the prepare state accumulate time. At 60 frames per second, 15
-            // seconds is about 900 frames before the abort.
-            for (int i = 0; i < _httpHandles.Count; i++)
+            // seconds is about 900 frames before the abort. Request threads add and remove
+            // handles under the lock, so the loop runs on a copy taken under it.
+            HttpHandle[] httpHandles;
+            lock (_aliveThread)
             {
-                if (_httpHandles[i].State == EHTTPHANDLESTATE.prepare)
+                httpHandles = _httpHandles.ToArray();
+            }
+            for (int i = 0; i < httpHandles.Length; i++)
+            {
+                if (httpHandles[i].State == EHTTPHANDLESTATE.prepare)
                 {
-                    _httpHandles[i].HandleTime += deltaTime;
-                    if (_httpHandles[i].HandleTime > reloadWaitTime)
+                    httpHandles[i].HandleTime += deltaTime;
+                    if (httpHandles[i].HandleTime > reloadWaitTime)
                     {
-                        _httpHandles[i].Abort();
+                        httpHandles[i].Abort();
                     }
                 }
             }
@@ -94,10 +100,14 @@ namespace UnityFramework
 
             #region 处理完成的Action
             // One finished handle is delivered per frame. Received runs before Close, so callbacks
-            // still see the handle's result.
+            // still see the handle's result. Request threads enqueue under the lock.
             if (_finishHttpHandle.Count > 0)
             {
-                HttpHandle finishHandle = _finishHttpHandle.Dequeue();
+                HttpHandle finishHandle;
+                lock (_aliveThread)
+                {
+                    finishHandle = _finishHttpHandle.Dequeue();
+                }
                 if (finishHandle != null)
                 {
                     finishHandle.Received();
@@ -110,7 +120,11 @@ namespace UnityFramework
             // At most one finished thread is aborted per frame.
             if (_waitDisposeThread.Count > 0)
             {
-                Thread thread = _waitDisposeThread.Dequeue();
+                Thread thread;
+                lock (_aliveThread)
+                {
+                    thread = _waitDisposeThread.Dequeue();
+                }
                 if (thread != null)
                 {
                     thread.Abort();
@@ -124,9 +138,15 @@ namespace UnityFramework
             #region Close正在处理的Http请求
             // Running handles are aborted first, then their threads. The threads are copied to a
             // list so the loop does not walk the concurrent dictionary while entries are removed.
-            for (int i = 0; i < _httpHandles.Count; i++)
+            // The handles are copied under the lock for the same reason as in Update.
+            HttpHandle[] httpHandles;
+            lock (_aliveThread)
             {
-                _httpHandles[i].Abort();
+                httpHandles = _httpHandles.ToArray();
+            }
+            for (int i = 0; i < httpHandles.Length; i++)
+            {
+                httpHandles[i].Abort();
             }
 
             List<Thread> threads = new List<Thread>(_aliveThread.Values);
@@ -256,7 +276,10 @@ namespace UnityFramework
             HttpHandle handle = (HttpHandle)objHandle;
             handle.OnFinish += HttpActionFinish;
             handle.State = EHTTPHANDLESTATE.prepare;
-            _httpHandles.Add(handle);
+            lock (_aliveThread)
+            {
+                _httpHandles.Add(handle);
+            }
             if (handle.HandleType == EHTTPACTIONHANDLETYPE.GetStringValue)
             {
                 handle.LoadStringValue();

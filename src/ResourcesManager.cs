@@ -59,8 +59,8 @@ namespace UnityFramework
         // 加载资源AssetItem
         public void Load(AssetItem assItem)
         {
-            // A null item is only logged and never queued. The same item queued twice is loaded
-            // twice; nothing here filters duplicates.
+            // A null item is only logged and never queued. The same item queued twice is called
+            // back twice; nothing here filters duplicates.
             if (assItem != null)
             {
                 //初始化资源状态
@@ -182,9 +182,9 @@ namespace UnityFramework
                 {
                     ResourceRequest resQue = Resources.LoadAsync(assItem.AssetBundleName + "/" + assItem.AssetNameList[i]);
                     yield return resQue;
-                    // Add throws if the name repeats or is already in the dictionary. A missing
-                    // asset is stored as null and still counts as success.
-                    assItem.AssetObjectDic.Add(assItem.AssetNameList[i], resQue.asset);
+                    // A name loaded before is replaced, so a repeated load does not throw. A
+                    // missing asset is stored as null and still counts as success.
+                    assItem.AssetObjectDic[assItem.AssetNameList[i]] = resQue.asset;
                 }
             }
 
@@ -252,6 +252,15 @@ namespace UnityFramework
                     _loadDoneList.Add(assItem);
                     _loadingList.Remove(assItem);
                 }
+            }
+            else
+            {
+                // Queued again: waits for a load of the same item still running, then reports
+                // like it and frees its slot.
+                while (assItem.AssetStage == EASSETSTAGE.loading)
+                    yield return null;
+                _loadDoneList.Add(assItem);
+                _loadingList.Remove(assItem);
             }
             yield return null;
         }

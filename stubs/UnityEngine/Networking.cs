@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequest
+    public class UnityWebRequest : IDisposable
     {
         private readonly string url;
         private UnityWebRequestAsyncOperation operation;
@@ -49,6 +49,11 @@ namespace UnityEngine.Networking
                 operation.isDone = true;
             });
             return operation;
+        }
+
+        /// <summary>The stand-in holds nothing native to release.</summary>
+        public void Dispose()
+        {
         }
 
         private string Fetch()

@@ -40,6 +40,10 @@ namespace UnityFramework.Tests
                 Assert.Equal(new[] { "ui:success:first", "fx:success:second" }, finished);
                 Assert.Equal("ui/b", ((TextAsset)ui.AssetObjectDic["b"]).text);
                 Assert.Equal("fx/c", ((TextAsset)fx.AssetObjectDic["c"]).text);
+
+                ResourcesManager.Instance.Load(ui);
+                Assert.True(scene.RunUntil(() => finished.Count == 3));
+                Assert.Equal("ui:success:first", finished[2]);
             }
         }
 
@@ -70,6 +74,14 @@ namespace UnityFramework.Tests
                 Assert.True(bundles.IsAssetBundleDownloaded("common"));
                 ResourcesManager.Instance.UnLoad(common);
                 Assert.False(bundles.IsAssetBundleDownloaded("common"));
+
+                AssetItem again = new AssetItem("ui", "panel").SetFinishCallBack(Finished);
+                ResourcesManager.Instance.Load(ui);
+                ResourcesManager.Instance.Load(again);
+                Assert.True(scene.RunUntil(() => finished.Count == 5));
+                ResourcesManager.Instance.UnLoad(ui);
+                ResourcesManager.Instance.UnLoad(again);
+                Assert.False(bundles.IsAssetBundleDownloaded("ui") || bundles.IsAssetBundleDownloaded("common"));
             }
         }
 
@@ -92,6 +104,10 @@ namespace UnityFramework.Tests
                 Assert.Contains("missing:fail:", finished);
                 Assert.Equal("star", ((TextAsset)icons.AssetObjectDic["star"]).text);
                 Assert.Equal("moon", ((TextAsset)icons.AssetObjectDic["moon"]).text);
+
+                finished.Clear();
+                ResourcesManager.Instance.Load(new List<AssetItem> { third, third, third, icons });
+                Assert.True(scene.RunUntil(() => finished.Count == 4));
             }
         }
 

@@ -71,6 +71,8 @@ namespace UnityFramework.Tests
             int size = -1;
             Assert.Equal("900150983cd24fb0d6963f7d28e17f72", EncryptTool.MD5EncryptFromFile(folder + "/abc.txt", ref size));
             Assert.Equal(3, size);
+            using (File.OpenRead(folder + "/abc.txt"))
+                Assert.Equal("900150983cd24fb0d6963f7d28e17f72", EncryptTool.MD5EncryptFromFile(folder + "/abc.txt", ref size));
 
             Exception error = Assert.Throws<Exception>(() => EncryptTool.MD5EncryptFromFile(folder + "/absent.txt", ref size));
             Assert.StartsWith("GetMD5HashFromFile() fail,error:", error.Message);

@@ -119,6 +119,22 @@ namespace UnityFramework.Tests
         }
 
         [Fact]
+        public void FailedRequestsReportFail()
+        {
+            using (Scene scene = new Scene())
+            using (Server server = new Server(c => Server.Reply(c, new byte[0], 500)))
+            {
+                HttpHandle get = NetworkManager.HttpStrAction(server.Url, null);
+                Assert.True(Send(scene, get));
+                Assert.Equal(EHTTPHANDLESTATE.fail, get.State);
+
+                HttpHandle post = new HttpHandle(server.Url, null, EHTTPACTIONHANDLETYPE.Post);
+                Assert.True(Send(scene, post));
+                Assert.Equal(EHTTPHANDLESTATE.fail, post.State);
+            }
+        }
+
+        [Fact]
         public void DownloadsResumesAndSkipsCompleteFiles()
         {
             byte[] data = Enumerable.Range(0, 3000).Select(i => (byte)(i * 7)).ToArray();
@@ -129,7 +145,7 @@ namespace UnityFramework.Tests
                 string range = c.Request.Headers["Range"];
                 lock (ranges)
                     ranges.Add(range ?? "none");
-                if (range == null)
+                if (range == null || c.Request.Url.AbsolutePath == "/whole.bin")
                     Server.Reply(c, data);
                 else
                     Server.Reply(c, data.Skip(int.Parse(range.Substring(6).TrimEnd('-'))).ToArray(), 206);
@@ -145,6 +161,12 @@ namespace UnityFramework.Tests
                 Assert.True(Send(scene, NetworkManager.HttpLoadFileAction(server.Url + "data.bin", folder, "data.bin", true)));
                 Assert.Equal(new[] { "none", "bytes=1000-" }, ranges);
                 Assert.Equal(data, File.ReadAllBytes(file));
+
+                File.WriteAllBytes(file, data.Take(1000).ToArray());
+                HttpHandle whole = NetworkManager.HttpLoadFileAction(server.Url + "whole.bin", folder, "data.bin", true);
+                Assert.True(Send(scene, whole));
+                Assert.Equal(data, File.ReadAllBytes(file));
+                Assert.Equal(data.Length, whole.TotalLength);
 
                 ranges.Clear();
                 HttpHandle complete = NetworkManager.HttpLoadFileAction(server.Url + "data.bin", folder, "data.bin", true);
