@@ -24,7 +24,7 @@ namespace UnityFramework
 		private AudioSource _audioMusic;
 		private AudioSource _audioSound;
 
-		private List<AudioClipCache> _audioCatchList;
+		private List<AudioClipCache> _audioCacheList;
 		private Dictionary<string, AudioLoadAction> _waitLoadActionDic;
 
         private List<AudioPlayAction> _soundPlayAction;
@@ -43,22 +43,22 @@ namespace UnityFramework
                 SetSoundVolume (1f);
             }
 
-            _audioCatchList = new List<AudioClipCache> ();
+            _audioCacheList = new List<AudioClipCache> ();
 			_waitLoadActionDic = new Dictionary<string, AudioLoadAction> ();
 			_soundPlayAction = new List<AudioPlayAction>();
         }
 
 		void Update(){
-			// This loops over a copy because RemoveClipCatch removes entries from the list and
+			// This loops over a copy because RemoveClipCache removes entries from the list and
 			// runs callbacks that may call back into this manager.
-			AudioClipCache[] clipCatchArray = _audioCatchList.ToArray ();
-			for (int i = 0; i < clipCatchArray.Length; i++) {
+			AudioClipCache[] clipCacheArray = _audioCacheList.ToArray ();
+			for (int i = 0; i < clipCacheArray.Length; i++) {
 				// Time is added per frame, and the callback fires on the first frame the total
 				// reaches the clip length. For example, a 2.5s clip fires after 2.5s of
 				// accumulated deltaTime.
-				clipCatchArray [i].CountTime += Time.deltaTime;
-				if (clipCatchArray [i].TimeUp ()) {
-					RemoveClipCatch (clipCatchArray [i]);
+				clipCacheArray [i].CountTime += Time.deltaTime;
+				if (clipCacheArray [i].TimeUp ()) {
+					RemoveClipCache (clipCacheArray [i]);
 				}
 			}
             
@@ -100,7 +100,7 @@ namespace UnityFramework
 			loadAction.PlayOverlay = true;
 			// The indexer replaces any pending music request with the same key, whose load then
 			// serves this one. The key must equal the AssetBundleName plus asset name that
-			// LoadAudioComplate rebuilds.
+			// LoadAudioComplete rebuilds.
 			bool loading = _waitLoadActionDic.ContainsKey (bundleName + musicName);
 			_waitLoadActionDic [bundleName + musicName] = loadAction;
 			if (!loading) {
@@ -208,7 +208,7 @@ namespace UnityFramework
 		            AudioClipCache cache = new AudioClipCache (action.clip);
 		            cache.Callback = action.callBack;
 					
-					_audioCatchList.Add (cache);
+					_audioCacheList.Add (cache);
 				}
 			} else {
 				if (action.callBack != null) {
@@ -250,37 +250,37 @@ namespace UnityFramework
 
 		private void RemoveClipCache(string name){
 			AudioClipCache removeCache = null;
-			for (int i = 0; i < _audioCatchList.Count; i++) {
+			for (int i = 0; i < _audioCacheList.Count; i++) {
 				// Only the first cache with a matching name is removed.
-				if ( _audioCatchList [i].Clip.name.Equals (name)) {
-					removeCache = _audioCatchList [i];
+				if ( _audioCacheList [i].Clip.name.Equals (name)) {
+					removeCache = _audioCacheList [i];
 					break;
 				}
 			}
 			if (removeCache != null) {
-				RemoveClipCatch (removeCache);
+				RemoveClipCache (removeCache);
 			}
 		}
 
 		private void RemoveClipCache(AudioClip clip){
 			AudioClipCache removeCache = null;
-			for (int i = 0; i < _audioCatchList.Count; i++) {
-				if (_audioCatchList [i].Clip.Equals (clip)) {
-					removeCache = _audioCatchList [i];
+			for (int i = 0; i < _audioCacheList.Count; i++) {
+				if (_audioCacheList [i].Clip.Equals (clip)) {
+					removeCache = _audioCacheList [i];
 					break;
 				}
 			}
 			if (removeCache != null) {
-				RemoveClipCatch (removeCache);
+				RemoveClipCache (removeCache);
 			}
 		}
 
-		private void RemoveClipCatch(AudioClipCache cache){
+		private void RemoveClipCache(AudioClipCache cache){
 			if (cache != null) {
 				// Dispose runs even when the cache is not in the list, so its callback still
 				// fires.
-				if (_audioCatchList.Contains (cache)) {
-					_audioCatchList.Remove (cache);
+				if (_audioCacheList.Contains (cache)) {
+					_audioCacheList.Remove (cache);
 				}
 				cache.Dispose ();
 			}
@@ -288,8 +288,8 @@ namespace UnityFramework
 
 		private void ClearClipCache(){
 			// The list is emptied before callbacks run, so re-entrant calls see no stale entries.
-			AudioClipCache[] cacheArray = _audioCatchList.ToArray();
-			_audioCatchList.Clear ();
+			AudioClipCache[] cacheArray = _audioCacheList.ToArray();
+			_audioCacheList.Clear ();
 
 			for (int i = 0; i < cacheArray.Length; i++) {
 				cacheArray [i].Dispose ();
@@ -334,12 +334,12 @@ namespace UnityFramework
         
 		private void LoadAudio(string bundleName, string audioName){
 			AssetItem item = new AssetItem (bundleName, audioName)
-			.SetFinishCallBack (LoadAudioComplate)
+			.SetFinishCallBack (LoadAudioComplete)
 			.SetHotUpdate (true);
 			ResourcesManager.Instance.Load (item);
 		}
 
-		private void LoadAudioComplate(AssetItem item){
+		private void LoadAudioComplete(AssetItem item){
 			if (item != null) {
 				// Only the first asset of the item is used.
 				string assetName = item.AssetNameList [0];

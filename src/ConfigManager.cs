@@ -100,12 +100,12 @@ namespace UnityFramework
                 path = Define_Path.StreamingAssetsPath + "/" + Define_Path.Platform + "/" + Define_Path.config_name;
                 // StreamingAssets is read with UnityWebRequest because it may not be a plain file
                 // path on some platforms.
-                UnityEngine.Networking.UnityWebRequest seeContinue = UnityEngine.Networking.UnityWebRequest.Get(path);
-                yield return seeContinue.SendWebRequest();
+                UnityEngine.Networking.UnityWebRequest request = UnityEngine.Networking.UnityWebRequest.Get(path);
+                yield return request.SendWebRequest();
                 // Polling allows up to 101 waits of 0.01s realtime, about 1s. If the request is
                 // still unfinished, the config is empty, parsing fails, and the app quits.
                 int timeout = 0;
-                while (!seeContinue.isDone)
+                while (!request.isDone)
                 {
                     if (timeout > 100)
                     {
@@ -115,15 +115,15 @@ namespace UnityFramework
 
                     yield return new WaitForSecondsRealtime(0.01f);
                 }
-                if (seeContinue.isDone)
+                if (request.isDone)
                 {
-                    config = seeContinue.downloadHandler.text;
+                    config = request.downloadHandler.text;
                 }
                 else
                 {
                     config = "";
                 }
-                seeContinue.Dispose();
+                request.Dispose();
             }
 
             SerializeConfig(config);
@@ -133,26 +133,26 @@ namespace UnityFramework
 		private void SerializeConfig(string value){
 			try {
                 Debug.Log("Get Config value = " + value);
-                Hashtable m_httpString = MiniJSON.jsonDecode(value) as Hashtable;
+                Hashtable configValues = MiniJSON.jsonDecode(value) as Hashtable;
                 Version = UnityEngine.Application.version;
 
 				// The JSON values must be strings. For example, "720" parses to 720, but a numeric
 				// JSON value fails the cast.
-				BuildWidth = int.Parse ((string)m_httpString ["buildWidth"]);
-				BuildHeight = int.Parse ((string)m_httpString ["buildHeight"]);
+				BuildWidth = int.Parse ((string)configValues ["buildWidth"]);
+				BuildHeight = int.Parse ((string)configValues ["buildHeight"]);
 
-				HttpURLHead = (string)m_httpString ["HttpURLHead"];
+				HttpURLHead = (string)configValues ["HttpURLHead"];
 
                 // Optional keys are absent unless provided, and missing ones leave the property
                 // null.
-                if (m_httpString.ContainsKey("URLTestInternal")) {
-					HttpURLHead_Test_Internal = m_httpString ["URLTestInternal"] as string;
+                if (configValues.ContainsKey("URLTestInternal")) {
+					HttpURLHead_Test_Internal = configValues ["URLTestInternal"] as string;
 				}
-				if (m_httpString.ContainsKey ("URLTestExternal")) {
-					HttpURLHead_Test_External = m_httpString ["URLTestExternal"] as string;
+				if (configValues.ContainsKey ("URLTestExternal")) {
+					HttpURLHead_Test_External = configValues ["URLTestExternal"] as string;
 				}
-				if (m_httpString.ContainsKey ("pingIPAddress")) {
-					PingIPAddress = m_httpString ["pingIPAddress"] as string;
+				if (configValues.ContainsKey ("pingIPAddress")) {
+					PingIPAddress = configValues ["pingIPAddress"] as string;
 				}
 
 			} catch (Exception e) {

@@ -28,10 +28,10 @@ public class DataBasicXml{
         str = obj.ToString ();
 		xml.LoadXml (str);
 
-		GetXmlNade (xml);
+		GetXmlNode (xml);
 	}
 
-	private void GetXmlNade(XmlDocument xml){
+	private void GetXmlNode(XmlDocument xml){
 		
 		// This requires a ROWDATA root. Only direct ROW children are passed on, and other nodes
 		// are skipped.
@@ -40,11 +40,11 @@ public class DataBasicXml{
 		XmlNodeList nodelist = node.ChildNodes;
 		for (int i = 0; i< nodelist.Count; i++)
 		{
-			XmlNode noded = nodelist[i];
+			XmlNode rowNode = nodelist[i];
 			
-			if (noded.Name == "ROW")
+			if (rowNode.Name == "ROW")
 			{
-				DataToMyClass(noded);
+				DataToMyClass(rowNode);
 			}
 		}
 	}

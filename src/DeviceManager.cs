@@ -79,13 +79,13 @@ namespace UnityFramework
             }
             _screenWidth = Screen.width;
             _screenHeight = Screen.height;
-            // Must run before InitQualiySetting, which reads _currentDevice.
+            // Must run before InitQualitySetting, which reads _currentDevice.
             _currentDevice = DeviceEventHandle.Instance.GetDeviceInformation();
             CheckNetworkState();
-            InitQualiySetting();
+            InitQualitySetting();
         }
 
-        void InitQualiySetting()
+        void InitQualitySetting()
         {
             if (_currentDevice != null)
             {                
@@ -242,14 +242,14 @@ namespace UnityFramework
                 Brand = brand;
                 Model = model;
                 OSVersion = version;
-                DeviceModel = InitDevieceMolde();
+                DeviceModel = InitDeviceModel();
             }
 
             /// <summary>
             /// Matches the model string exactly and case-sensitively; anything unlisted becomes
             /// UNKNOW.
             /// </summary>
-            DeviceModel InitDevieceMolde()
+            DeviceModel InitDeviceModel()
             {
                 DeviceModel deviceModel;
                 switch(Model)

@@ -304,7 +304,7 @@ namespace UnityFramework
             {
                 try
                 {
-                    int fLenth = 0;
+                    int localLength = 0;
                     _webRequest = CreateWebRequest(_url);
                     string fileName = this.Path + "/" + this.FileName;
                     bool isOver = false;
@@ -315,15 +315,15 @@ namespace UnityFramework
                         int size = (int)file.Length;
                         file.Close();
 
-                        fLenth = size;
+                        localLength = size;
                         // This full GET is only used to read ContentLength. It is closed before
                         // any body is read.
                         HttpWebResponse checkResponse = (HttpWebResponse)_webRequest.GetResponse();
-                        long remoteLenth = checkResponse.ContentLength;
+                        long remoteLength = checkResponse.ContentLength;
                         checkResponse.Close();
                         checkResponse = null;
 
-                        if (remoteLenth == fLenth)
+                        if (remoteLength == localLength)
                         {
                             isOver = true;
                         }
@@ -334,7 +334,7 @@ namespace UnityFramework
                             _webRequest.Abort();
                             _webRequest = CreateWebRequest(_url);
                             /*目前就算大小不一致重头下载. 也不会有什么问题. 但是增大流量和下载时间*/
-                            if (isContinue && remoteLenth > fLenth)
+                            if (isContinue && remoteLength > localLength)
                             {
                                 // Asks only for the bytes after the local part. The reply's
                                 // ContentLength is then what remains, and it is added back to size
@@ -344,20 +344,20 @@ namespace UnityFramework
                             else
                             {
                                 // Here the local file is shorter without resume, or longer than
-                                // the remote one, so it is discarded. fLenth 0 makes the state
+                                // the remote one, so it is discarded. localLength 0 makes the state
                                 // object create a new file.
                                 FileTool.DeleteFile(fileName);
-                                fLenth = 0;
+                                localLength = 0;
                             }
                         }
                     }
 
                     if (isOver)
                     {
-                        TotalLength = fLenth;
+                        TotalLength = localLength;
                         // An already complete file is reported as 100% without downloading the
                         // body.
-                        ReadLength = fLenth;
+                        ReadLength = localLength;
                         State = EHTTPHANDLESTATE.success;
                         Close();
                         Finish();
@@ -371,21 +371,21 @@ namespace UnityFramework
                         // replaces the local part.
                         if (response.StatusCode != HttpStatusCode.PartialContent)
                         {
-                            fLenth = 0;
+                            localLength = 0;
                         }
                         // With a range, the server's length is only the remainder. For example,
                         // 300 bytes local and a 700-byte reply give TotalLength 1000, with
                         // ReadLength starting at 300.
-                        TotalLength = response.ContentLength + fLenth;
-                        ReadLength = fLenth;
+                        TotalLength = response.ContentLength + localLength;
+                        ReadLength = localLength;
 
-                        _myRequestState = new LoadFileRequestState(this.Path, this.FileName, fLenth);
+                        _myRequestState = new LoadFileRequestState(this.Path, this.FileName, localLength);
                         _myRequestState.response = response;
-                        Stream responseSteam = response.GetResponseStream();
-                        _myRequestState.m_streamResponse = responseSteam;
+                        Stream responseStream = response.GetResponseStream();
+                        _myRequestState.m_streamResponse = responseStream;
 
                         // Begin reading contents of the response data
-                        responseSteam.BeginRead(_myRequestState.m_bufferRead, 0, LoadFileRequestState.buffetSize, new System.AsyncCallback(ReadCallBack), _myRequestState);
+                        responseStream.BeginRead(_myRequestState.m_bufferRead, 0, LoadFileRequestState.buffetSize, new System.AsyncCallback(ReadCallBack), _myRequestState);
                     }
                 }
                 catch (WebException webex)

@@ -12,7 +12,7 @@ using UnityFramework;
 namespace UnityFramework
 {
     /// <summary>
-    /// Runs queued HTTP handles on background threads, at most theadsMaxCount at a time. Finished
+    /// Runs queued HTTP handles on background threads, at most threadsMaxCount at a time. Finished
     /// results are handed back in Update, so their callbacks run on the main thread.
     /// </summary>
     [MonoSingletonPath("[NetWork]/NetWorkManager")]
@@ -37,7 +37,7 @@ namespace UnityFramework
         /// With a value of 1, requests run strictly one after another. A new thread starts only
         /// after HttpActionFinish has decremented _threadCount.
         /// </summary>
-        int theadsMaxCount = 1;
+        int threadsMaxCount = 1;
 
         int _threadCount;
         bool _allowStartAction = false;
@@ -92,7 +92,7 @@ namespace UnityFramework
             #region 处理Action
             // At most one waiting handle is started per frame, and none while the running count is
             // at the limit.
-            if (_threadCount < theadsMaxCount && _allowStartAction)
+            if (_threadCount < threadsMaxCount && _allowStartAction)
             {
                 ActivateHttpAction();
             }

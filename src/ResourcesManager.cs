@@ -180,11 +180,11 @@ namespace UnityFramework
             {
                 for (int i = 0; i < assItem.AssetNameList.Count; i++)
                 {
-                    ResourceRequest resQue = Resources.LoadAsync(assItem.AssetBundleName + "/" + assItem.AssetNameList[i]);
-                    yield return resQue;
+                    ResourceRequest resRequest = Resources.LoadAsync(assItem.AssetBundleName + "/" + assItem.AssetNameList[i]);
+                    yield return resRequest;
                     // A name loaded before is replaced, so a repeated load does not throw. A
                     // missing asset is stored as null and still counts as success.
-                    assItem.AssetObjectDic[assItem.AssetNameList[i]] = resQue.asset;
+                    assItem.AssetObjectDic[assItem.AssetNameList[i]] = resRequest.asset;
                 }
             }
 
