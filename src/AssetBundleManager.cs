@@ -40,8 +40,7 @@ namespace UnityFramework
             m_LoadedAssetBundles = new Dictionary<string, LoadedAssetBundle>();
             m_Dependencies = new Dictionary<string, string[]>();
 
-            string platformName = Define_Path.Platform;
-            LoadAssetBundle(Define_Path.StreamingAssetsPath + "/" + Define_Path.Platform, platformName, true);
+            LoadAssetBundle(Define_Path.StreamingAssetsPath + "/" + Define_Path.Platform, Define_Path.Platform, true);
         }
 
         public UnityEngine.AssetBundle LoadAssetBundle(AssetItem assetItem)

@@ -51,7 +51,7 @@ namespace UnityFramework
                 if (newType == ENETWORKTYPE.None)
                 {
                     SendNetworkState(newType);
-                };
+                }
                 return _networkState;
             }
         }

@@ -277,8 +277,7 @@ namespace UnityFramework
                 _webRequest.KeepAlive = false;
                 // No caching, and no keep-alive, so a size check or a download always gets the
                 // server's current reply.
-                var RCPolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.NoCacheNoStore);
-                _webRequest.CachePolicy = RCPolicy;
+                _webRequest.CachePolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.NoCacheNoStore);
                 if (_headerMessage != null)
                 {
                     var collection = new WebHeaderCollection();
